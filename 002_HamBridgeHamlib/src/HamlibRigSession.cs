@@ -38,7 +38,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
     private string _type = "NONE";
     private RigStatus _status;
-    private string _detail = RigParamSets.StatusText(RigStatus.RigNone);
+    private string _detail = RigParamSets.StatusText(RigStatus.NotConfigured);
     private long _freq;
     private long _freqA;
     private long _freqB;
@@ -131,7 +131,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
     /// Nothing is readable or writable unless the daemon is in Running state; this mirrors the
     /// Ready guard on every write.
     /// </summary>
-    public int ReadableParams => Status == RigStatus.Running ? HamlibModes.StandardParams : 0;
+    public int ReadableParams => Status == RigStatus.Online ? HamlibModes.StandardParams : 0;
 
     public int WriteableParams => ReadableParams;
 
@@ -327,19 +327,19 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             if (_model == null)
             {
-                SetStatus(RigStatus.RigNone, RigParamSets.StatusText(RigStatus.RigNone));
+                SetStatus(RigStatus.NotConfigured, RigParamSets.StatusText(RigStatus.NotConfigured));
                 return;
             }
 
             if (_install == null)
             {
-                SetStatus(RigStatus.RigErr, "Hamlib not found. Install Hamlib 4.7+ or add it to PATH.");
+                SetStatus(RigStatus.NotResponding, "Hamlib not found. Install Hamlib 4.7+ or add it to PATH.");
                 return;
             }
 
             if (HamlibCatalog.NeedsSerialPort(_model) && string.IsNullOrWhiteSpace(settings.PortName) && settings.Port <= 0)
             {
-                SetStatus(RigStatus.RigNone, "Serial port not configured");
+                SetStatus(RigStatus.NotConfigured, "Serial port not configured");
                 return;
             }
 
@@ -353,7 +353,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             if (!RigctldHost.ListenPortIsFree(ListenPort))
             {
-                SetStatus(RigStatus.RigBusy, RigParamSets.StatusText(RigStatus.RigBusy));
+                SetStatus(RigStatus.PortBusy, RigParamSets.StatusText(RigStatus.PortBusy));
                 return;
             }
 
@@ -374,11 +374,11 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
     public ConnectionProbe Probe()
     {
-        if (Status != RigStatus.Running)
+        if (Status != RigStatus.Online)
         {
             // Uses the current status text when there is one; otherwise a generic error text.
             return ConnectionProbe.Fail(string.IsNullOrWhiteSpace(StatusText)
-                ? RigParamSets.StatusText(RigStatus.RigErr)
+                ? RigParamSets.StatusText(RigStatus.NotResponding)
                 : StatusText);
         }
 
@@ -389,7 +389,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 var freq = tcp.Execute("f", _settings.TimeoutMs);
                 if (!freq.Ok)
                 {
-                    return ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.RigErr));
+                    return ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.NotResponding));
                 }
 
                 ApplyProbe(freq);
@@ -409,12 +409,12 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
                 var mhz = hz / 1_000_000.0;
                 return ConnectionProbe.Pass($"{_type}  {mhz:0.000000} MHz  {modeText}  ·  {ClientEndpoint}", hz, modeText);
-            }) ?? ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.RigErr));
+            }) ?? ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.NotResponding));
         }
         catch (Exception ex)
         {
             _log.Write("RIG{0} {{!}} probe: {1}", Number, ex.Message);
-            return ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.RigErr));
+            return ConnectionProbe.Fail(RigParamSets.StatusText(RigStatus.NotResponding));
         }
     }
 
@@ -489,11 +489,11 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                         _log.Write("RIG{0} {{!}} rigctld: {1}", Number, detail);
                     }
 
-                    SetStatus(RigStatus.RigBusy, RigParamSets.StatusText(RigStatus.RigBusy));
+                    SetStatus(RigStatus.PortBusy, RigParamSets.StatusText(RigStatus.PortBusy));
                     return false;
                 }
 
-                SetStatus(RigStatus.RigErr, RigParamSets.StatusText(RigStatus.RigErr));
+                SetStatus(RigStatus.NotResponding, RigParamSets.StatusText(RigStatus.NotResponding));
                 return false;
             }
 
@@ -515,7 +515,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             if (!probeOk)
             {
-                SetStatus(RigStatus.RigErr, RigParamSets.StatusText(RigStatus.RigErr));
+                SetStatus(RigStatus.NotResponding, RigParamSets.StatusText(RigStatus.NotResponding));
                 return false;
             }
 
@@ -523,7 +523,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             // retries after 2 s again.
             _failures = 0;
             ResetBackoff();
-            SetStatus(RigStatus.Running, RigParamSets.StatusText(RigStatus.Running));
+            SetStatus(RigStatus.Online, RigParamSets.StatusText(RigStatus.Online));
             ArmPoll();
             return true;
         }
@@ -560,8 +560,8 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
         if (!keepWanted)
         {
             SetStatus(
-                _model == null ? RigStatus.RigNone : RigStatus.RigClosed,
-                RigParamSets.StatusText(_model == null ? RigStatus.RigNone : RigStatus.RigClosed));
+                _model == null ? RigStatus.NotConfigured : RigStatus.Disabled,
+                RigParamSets.StatusText(_model == null ? RigStatus.NotConfigured : RigStatus.Disabled));
         }
 
         // Gives the stopped process time to release the port and serial device before a restart.
@@ -609,9 +609,9 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             // Any good poll resets the count and moves a status left at error back to Running.
             _failures = 0;
-            if (Status != RigStatus.Running)
+            if (Status != RigStatus.Online)
             {
-                SetStatus(RigStatus.Running, RigParamSets.StatusText(RigStatus.Running));
+                SetStatus(RigStatus.Online, RigParamSets.StatusText(RigStatus.Online));
             }
         }
         catch (Exception ex)
@@ -622,7 +622,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             // flip it.
             if (_failures >= 3)
             {
-                SetStatus(RigStatus.RigErr, RigParamSets.StatusText(RigStatus.RigErr));
+                SetStatus(RigStatus.NotResponding, RigParamSets.StatusText(RigStatus.NotResponding));
             }
         }
         finally
@@ -660,7 +660,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
         // Status shows error while restarting, so Ready blocks writes until the start is
         // confirmed.
-        SetStatus(RigStatus.RigErr, RigParamSets.StatusText(RigStatus.RigErr));
+        SetStatus(RigStatus.NotResponding, RigParamSets.StatusText(RigStatus.NotResponding));
         if (StartHamlib())
         {
             return;
@@ -894,7 +894,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
         Notify(value);
     }
 
-    private bool Ready => Status == RigStatus.Running && _host.IsRunning;
+    private bool Ready => Status == RigStatus.Online && _host.IsRunning;
 
     /// <summary>
     /// Connects, runs one body and always disconnects, so each exchange uses a fresh connection. It
@@ -1140,9 +1140,9 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             || message.Contains("access", StringComparison.OrdinalIgnoreCase)
             || message.Contains("permission", StringComparison.OrdinalIgnoreCase))
         {
-            return RigStatus.RigBusy;
+            return RigStatus.PortBusy;
         }
 
-        return RigStatus.RigErr;
+        return RigStatus.NotResponding;
     }
 }
