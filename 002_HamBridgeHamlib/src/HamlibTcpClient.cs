@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace HamBridge.Hamlib;
 
@@ -12,12 +13,27 @@ namespace HamBridge.Hamlib;
 /// </summary>
 public sealed class HamlibTcpClient : IDisposable
 {
+    /// <summary>
+    /// rigctld 4.5 closes a finished connection's descriptor more than once, which can drop a
+    /// connection accepted right after it; links therefore open at least this long after the last
+    /// one closed.
+    /// </summary>
+    private const int GapMs = 100;
+
+    private static long _lastClosed;
+
     private TcpClient? _client;
     private StreamReader? _reader;
 
     public bool TryConnect(string host, int port, int timeoutMs)
     {
         Disconnect();
+        var wait = GapMs - (Environment.TickCount64 - Interlocked.Read(ref _lastClosed));
+        if (wait > 0)
+        {
+            Thread.Sleep((int)wait);
+        }
+
         var client = new TcpClient { NoDelay = true };
         try
         {
@@ -70,6 +86,11 @@ public sealed class HamlibTcpClient : IDisposable
 
     public void Disconnect()
     {
+        if (_client != null)
+        {
+            Interlocked.Exchange(ref _lastClosed, Environment.TickCount64);
+        }
+
         _reader?.Dispose();
         _client?.Dispose();
         _reader = null;

@@ -84,20 +84,12 @@ public sealed class RigctldHost : IDisposable
     public bool WaitUntilListening(string host, int port, TimeSpan timeout)
     {
         var deadline = DateTime.UtcNow + timeout;
+        using var client = new HamlibTcpClient();
         while (IsRunning && DateTime.UtcNow < deadline)
         {
-            using (var client = new TcpClient())
+            if (client.TryConnect(host, port, 500))
             {
-                try
-                {
-                    if (client.ConnectAsync(host, port).Wait(500))
-                    {
-                        return true;
-                    }
-                }
-                catch (AggregateException)
-                {
-                }
+                return true;
             }
 
             Thread.Sleep(200);
