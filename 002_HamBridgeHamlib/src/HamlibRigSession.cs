@@ -128,7 +128,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
     public string ClientEndpoint => ListenPort <= 0 ? "" : $"{_settings.ConnectHost}:{ListenPort}";
 
     /// <summary>
-    /// Nothing is readable or writable unless the daemon is in Running state; this mirrors the
+    /// Nothing is readable or writable unless the daemon is in Online state; this mirrors the
     /// Ready guard on every write.
     /// </summary>
     public int ReadableParams => Status == RigStatus.Online ? HamlibModes.StandardParams : 0;
@@ -607,7 +607,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 return true;
             });
 
-            // Any good poll resets the count and moves a status left at error back to Running.
+            // Any good poll resets the count and moves a status left at error back to Online.
             _failures = 0;
             if (Status != RigStatus.Online)
             {
