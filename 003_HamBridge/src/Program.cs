@@ -22,13 +22,14 @@ var folder = Path.GetDirectoryName(path)!;
 var factory = new HamlibRigControlFactory();
 var rigs = new List<(IRigControl Rig, RigSettings Settings, string Section)>();
 var sections = ini.Sections
-    .Select(s => (Section: s, Match: Regex.Match(s, @"^Rig(\d+)$", RegexOptions.IgnoreCase)))
-    .Where(s => s.Match.Success && int.Parse(s.Match.Groups[1].Value) > 0)
-    .OrderBy(s => int.Parse(s.Match.Groups[1].Value))
+    .Select(s => (Section: s, Match: Regex.Match(s, @"^Rig(\d{1,9})$", RegexOptions.IgnoreCase)))
+    .Where(s => s.Match.Success)
+    .Select(s => (s.Section, Number: int.Parse(s.Match.Groups[1].Value)))
+    .Where(s => s.Number > 0)
+    .OrderBy(s => s.Number)
     .ToList();
-foreach (var (section, match) in sections)
+foreach (var (section, n) in sections)
 {
-    var n = int.Parse(match.Groups[1].Value);
     var settings = new RigSettings();
     settings.FromIni(ini, section);
     var rig = factory.Create(n - 1, new EngineLog(Path.Combine(folder, $"rig{n}.log")));
