@@ -12,15 +12,7 @@ public static class HamlibCatalog
     /// <summary>Runs "rigctld -l" and reads its table.</summary>
     public static IReadOnlyList<HamlibModel> Load(HamlibInstall install)
     {
-        var info = new ProcessStartInfo(install.RigctldPath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        info.ArgumentList.Add("-l");
-        using var process = Process.Start(info)!;
+        using var process = Process.Start(RigctldHost.StartInfo(install, new[] { "-l" }))!;
         process.BeginErrorReadLine();
         var listing = process.StandardOutput.ReadToEnd();
         process.WaitForExit();

@@ -49,19 +49,7 @@ public sealed class RigctldHost : IDisposable
     public void Start(HamlibInstall install, IReadOnlyList<string> args)
     {
         Stop();
-        var info = new ProcessStartInfo(install.RigctldPath)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var arg in args)
-        {
-            info.ArgumentList.Add(arg);
-        }
-
-        var process = new Process { StartInfo = info };
+        var process = new Process { StartInfo = StartInfo(install, args) };
         process.OutputDataReceived += (_, e) => Keep(e.Data);
         process.ErrorDataReceived += (_, e) => Keep(e.Data);
         lock (_lock)
@@ -141,6 +129,24 @@ public sealed class RigctldHost : IDisposable
         {
             return false;
         }
+    }
+
+    /// <summary>rigctld with these arguments, its output redirected and no window.</summary>
+    internal static ProcessStartInfo StartInfo(HamlibInstall install, IEnumerable<string> args)
+    {
+        var info = new ProcessStartInfo(install.RigctldPath)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        foreach (var arg in args)
+        {
+            info.ArgumentList.Add(arg);
+        }
+
+        return info;
     }
 
     private void Keep(string? line)
