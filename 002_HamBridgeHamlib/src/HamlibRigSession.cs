@@ -33,6 +33,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
     private bool _settingsVisible;
     private int _failures;
     private int _pollBusy;
+    private int _watchBusy;
     private int _backoffMs = 2000;
     private DateTime _nextRestart = DateTime.MinValue;
 
@@ -71,9 +72,15 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             }
         }, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         // The watchdog ticks every 2 s for the object's whole life and does nothing unless running
-        // is wanted, Apply is not in progress and the daemon has exited.
+        // is wanted, Apply is not in progress and the daemon has exited. A restart can outlast a
+        // tick, so a tick that finds the last one still running does nothing.
         _watchdog = new System.Threading.Timer(_ =>
         {
+            if (System.Threading.Interlocked.CompareExchange(ref _watchBusy, 1, 0) != 0)
+            {
+                return;
+            }
+
             try
             {
                 Watch();
@@ -81,6 +88,10 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             catch (Exception ex)
             {
                 _log.Write("RIG{0} watchdog: {1}", Number, ex.Message);
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _watchBusy, 0);
             }
         }, null, 2000, 2000);
     }
@@ -589,7 +600,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
         try
         {
-            WithTcp<bool>(tcp =>
+            var connected = WithTcp<bool>(tcp =>
             {
                 var freq = tcp.Execute("f", _settings.TimeoutMs);
                 if (!freq.Ok)
@@ -606,6 +617,10 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 ApplyMode(mode);
                 return true;
             });
+            if (!connected)
+            {
+                throw new IOException("rigctld refused the connection");
+            }
 
             // Any good poll resets the count and moves a status left at error back to Online.
             _failures = 0;

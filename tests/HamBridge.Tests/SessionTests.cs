@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -135,6 +136,29 @@ public sealed class SessionTests : IDisposable
         Assert.True(WaitFor(() => { lock (seen) { return seen.SkipWhile(s => s != RigStatus.NotResponding).Contains(RigStatus.Online); } }),
             "the watchdog did not restart rigctld");
         Assert.True(session.Probe().Ok);
+    }
+
+    [Fact]
+    public void StoppedDaemon_ThatTakesNoConnections_StaysNotResponding()
+    {
+        var session = Session();
+        var settings = Dummy(out var port);
+        settings.TimeoutMs = 500;
+        session.Apply(settings);
+        session.SettingsVisible = true;
+        var pid = Process.GetProcessesByName("rigctld")
+            .Single(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').Contains(port.ToString())).Id;
+        Process.Start("kill", new[] { "-STOP", pid.ToString() })!.WaitForExit();
+
+        // The polls that time out fill rigctld's accept queue; after that no link can be opened.
+        Assert.True(WaitFor(() =>
+        {
+            using var client = new HamlibTcpClient();
+            return !client.TryConnect("127.0.0.1", port, 500);
+        }), "rigctld still takes connections");
+        Assert.True(WaitFor(() => session.Status == RigStatus.NotResponding));
+        Thread.Sleep(4000);
+        Assert.Equal(RigStatus.NotResponding, session.Status);
     }
 
     [Fact]
