@@ -184,7 +184,7 @@ public sealed class RigSettings
         // Written only when set; a missing key reads back as empty, then null.
         if (!string.IsNullOrWhiteSpace(PortName))
         {
-            ini.WriteString(section, "PortName", PortName!);
+            ini.WriteString(section, "PortName", PortName);
         }
         ini.WriteInteger(section, "BaudRate", BaudRateIndex);
         ini.WriteInteger(section, "DataBits", DataBitsIndex);
