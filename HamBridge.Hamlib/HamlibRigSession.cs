@@ -510,8 +510,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             // Starting only counts as success once one frequency read answers, not just when the
             // port accepts connections.
-            var probeOk = false;
-            WithTcp<bool>(tcp =>
+            var probeOk = WithTcp<bool>(tcp =>
             {
                 var freq = tcp.Execute("f", _settings.TimeoutMs);
                 if (!freq.Ok)
@@ -520,7 +519,6 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 }
 
                 ApplyProbe(freq);
-                probeOk = true;
                 return true;
             });
 
@@ -551,7 +549,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
     private void StopInternal(bool keepWanted)
     {
         // keepWanted true leaves the wish to run set, so the watchdog may restart; false also sets
-        // status to closed or none.
+        // status to Disabled or NotConfigured.
         SetWantRunning(keepWanted);
         try
         {
@@ -1129,7 +1127,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
         {
             var trimmed = line.Trim();
             // Any line containing a colon is taken as a labelled or header line and skipped.
-            if (trimmed.EndsWith(':') || trimmed.Contains(':'))
+            if (trimmed.Contains(':'))
             {
                 continue;
             }
