@@ -873,7 +873,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
         }
 
         var hamlibMode = HamlibModes.ToHamlib(value);
-        var reply = WithTcp(tcp =>
+        var modeSet = WithTcp(tcp =>
         {
             // The trailing 0 is passed as the passband argument of the set-mode command.
             var set = tcp.Execute($"M {hamlibMode} 0", _settings.TimeoutMs);
@@ -894,7 +894,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             return true;
         });
 
-        if (!reply)
+        if (!modeSet)
         {
             return;
         }
