@@ -53,7 +53,7 @@ public static class SerialPorts
         }
 
         // Port 1 maps to /dev/ttyUSB0; zero or negative also gives ttyUSB0.
-        return port > 0 ? $"/dev/ttyUSB{Math.Max(0, port - 1)}" : "/dev/ttyUSB0";
+        return port > 0 ? $"/dev/ttyUSB{port - 1}" : "/dev/ttyUSB0";
     }
 
     public static int ExtractComNumber(string name)
